@@ -267,8 +267,7 @@ namespace Xmind2UnityConfigCore
             var assemblyTopics = topics.FindAll(t => !string.IsNullOrEmpty(t.title) && t.title.Trim().StartsWith("assembly"));
             foreach (var assemblyTopic in assemblyTopics)
             {
-                // An assembly topic, or an assembly without namespace children, throws here
-                // because attached is null.
+                // An assembly topic without children throws here because attached is null.
                 foreach (var item1 in assemblyTopic.children.attached)
                 {
                     var xElement5 = new XElement("assembly");
@@ -277,6 +276,10 @@ namespace Xmind2UnityConfigCore
                         throw new Exception($"filepath={filepath} error!!!!  because of \"assembly_topic.title==null\"");
 
                     xElement5.Add(new XAttribute("name", item1.title));
+                    // An assembly without namespaces is a leaf topic with no children object.
+                    if (item1.children == null || item1.children.attached == null)
+                        continue;
+
                     foreach (var item2 in item1.children.attached)
                     {
                         var xElement6 = new XElement("namespace");
