@@ -159,6 +159,10 @@ namespace Xmind2UnityConfigCore
             var name = xElement.Attribute("name").Value;
             c1.Name = name;
 
+            // A container topic without child topics has no children object and stays empty.
+            if (topic.children == null || topic.children.attached == null)
+                return c1;
+
             //trand and filter config
             foreach (var item in topic.children.attached)
             {
@@ -197,7 +201,7 @@ namespace Xmind2UnityConfigCore
         }
 
         /// <summary>
-        /// A title already containing "&lt;.../&gt;" is parsed as XML; otherwise the title becomes
+        /// The "&lt;.../&gt;" part of a title is parsed as XML; otherwise the title becomes
         /// an element name, e.g. "container name=\"a\"" gives &lt;container name="a" /&gt;.
         /// Malformed XML throws.
         /// </summary>
@@ -215,7 +219,7 @@ namespace Xmind2UnityConfigCore
             var m = regex1.Match(title);
             if (m.Success)
             {
-                return XElement.Parse(title);
+                return XElement.Parse(m.Value);
             }
             //如果不是xml,则转换为<title/>
             else

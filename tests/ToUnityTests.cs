@@ -139,6 +139,19 @@ namespace Xmind2UnityConfigCore
         }
 
         [Fact]
+        public void Typed_LabelledTagAndEmptyContainer_Converted()
+        {
+            var outDir = NewDir();
+            var xmind = Xmind(outDir, T(Root, T(Config, T("注册 <register type=\"A\"/> 日志")),
+                T("register type=\"IUnityContainer\" name=\"child\"")));
+            Assert.Equal(0, XMindTypeExt.ToUnity(xmind, outDir, false));
+            Assert.Equal("<unity><container><register type=\"A\" /></container></unity>",
+                Unity(Path.Combine(outDir, "unity", "a.config")));
+            var relationShip = JsonConvert.DeserializeObject<RelationShip>(File.ReadAllText(Path.Combine(outDir, "unity", "relationship.json")));
+            Assert.Equal("child", Assert.Single(relationShip.Children).Name);
+        }
+
+        [Fact]
         public void Typed_AssemblyWithoutNamespaces_WritesAssembly()
         {
             var outDir = NewDir();
