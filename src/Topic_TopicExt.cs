@@ -176,7 +176,7 @@ namespace Xmind2UnityConfigCore
                 })
                 .ToArray());
             //去除括号里面的文字
-            var regex1 = new Regex(@"\([\s\S]*\)");
+            var regex1 = new Regex(@"\([\s\S]*?\)");
             title = regex1.Replace(title, "");
 
             if (string.IsNullOrEmpty(title))
