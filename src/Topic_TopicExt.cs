@@ -72,12 +72,9 @@ namespace Xmind2UnityConfigCore
         {
             Topic topic = new Topic();
 
-            var titleJToken = jObject["title"];
-            var title = titleJToken.ToString();
             // Regex.Unescape turns sequences such as \n into real characters, which later
             // Split('\n') calls rely on.
-            var replaceTitle = Regex.Unescape(title);
-            topic.title = replaceTitle;
+            topic.title = Regex.Unescape(jObject["title"].ToString());
 
             if (jObject.ContainsKey("children"))
             {
@@ -88,8 +85,7 @@ namespace Xmind2UnityConfigCore
                 var childJArray = childJObject["attached"] as JArray;
                 foreach (var childItem in childJArray)
                 {
-                    var childtopicJObject = (JObject)childItem;
-                    topic.children.Add(ToTopic(childtopicJObject));
+                    topic.children.Add(ToTopic((JObject)childItem));
                 }
             }
 
@@ -113,9 +109,7 @@ namespace Xmind2UnityConfigCore
         {
             var c1 = new RelationShip();
 
-            var xElement = ToXElement(topic.title);
-            var name = xElement.Attribute("name").Value;
-            c1.Name = name;
+            c1.Name = ToXElement(topic.title).Attribute("name").Value;
 
             foreach (var item in topic.children)
             {
@@ -123,8 +117,7 @@ namespace Xmind2UnityConfigCore
                 // other child is treated as a nested container.
                 if (item.title.Contains("(config文件)"))
                 {
-                    var array = item.title.Split('\n');
-                    var filename = array[0].Trim();
+                    var filename = item.title.Split('\n')[0].Trim();
                     c1.Path.Add(filename);
                     // File names come from topic text, so the resolved path is checked to stay
                     // inside the output folder.

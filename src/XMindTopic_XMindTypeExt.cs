@@ -155,9 +155,7 @@ namespace Xmind2UnityConfigCore
         {
             var c1 = new RelationShip();
 
-            var xElement = ToXElement(topic.title);
-            var name = xElement.Attribute("name").Value;
-            c1.Name = name;
+            c1.Name = ToXElement(topic.title).Attribute("name").Value;
 
             // A container topic without child topics has no children object and stays empty.
             if (topic.children == null || topic.children.attached == null)
